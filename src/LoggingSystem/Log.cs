@@ -8,6 +8,7 @@ namespace LoggingSystem {
         private static StreamWriter _writer;
         private static readonly string FilePath;
         private static FileInfo info;
+        private static readonly object WriterLock = new object(); // one writer at a time across threads
 
         static Log() {
 
@@ -33,12 +34,19 @@ namespace LoggingSystem {
         private static void FileInfoAndSize(string localDir) {
             info = new FileInfo(FilePath);
             if (info.Length > 1048576) { // We compare if the size is 1MB = 1024*1024bytes
-                File.Move(FilePath, localDir + "Dali-log-" + DateTime.Now.ToString("dd-MM-yy") + ".txt");
+                var rotatedPath = localDir + "Dali-log-" + DateTime.Now.ToString("dd-MM-yy") + ".txt";
+                if (File.Exists(rotatedPath)) { // Already rotated today: keep both logs in the day's file
+                    File.AppendAllText(rotatedPath, File.ReadAllText(FilePath));
+                    File.Delete(FilePath);
+                } else {
+                    File.Move(FilePath, rotatedPath);
+                }
             }
         }
 
         public static void StartingMessage() {
             try {
+                lock (WriterLock)
                 if (!IsFileLocked(info)) {
                     _writer = new StreamWriter(FilePath, true)
                     {
@@ -56,6 +64,7 @@ namespace LoggingSystem {
 
         public static void WriteLine(string s){
             try {
+                lock (WriterLock)
                 if (!IsFileLocked(info)) {
                     _writer = new StreamWriter(FilePath, true)
                               {
@@ -74,6 +83,7 @@ namespace LoggingSystem {
 
         public static void WriteLine(Exception e) {
             try {
+                lock (WriterLock)
                 if (!IsFileLocked(info)) {
                     _writer = new StreamWriter(FilePath, true)
                     {

@@ -292,9 +292,9 @@ namespace DALI_Upgrade_Tool
 
                 if (err == 0)
                 {
-                    do
-                    {
-                    } while (!drive.IsReady);
+                    //wait, without blocking the window, for the formatted drive to come back (at most 30 s)
+                    for (var waits = 0; waits < 60 && !drive.IsReady; waits++)
+                        await Task.Delay(500);
                     await ValidateCrcAndCopyFiles(drive);
                 }
             }
@@ -459,7 +459,7 @@ namespace DALI_Upgrade_Tool
                 var proc1 = Process.Start(startInfo1);
                 proc1.PriorityBoostEnabled = true;
                 proc1.PriorityClass = ProcessPriorityClass.High;
-                proc1.WaitForExit();
+                await Task.Run(() => proc1.WaitForExit());
                 exitcode1 = proc1.ExitCode;
                 proc1.Close();
 
@@ -467,7 +467,7 @@ namespace DALI_Upgrade_Tool
                 {
                     i++;
                     LoggingSystem.Log.WriteLine($"Error!: Error Processing {Path.GetFileNameWithoutExtension(ScriptFile1)}: {exitcode1}, attempt: {i}/{5}");
-                    Thread.Sleep(i * 500);
+                    await Task.Delay(i * 500);
                 }
                 else
                 {
@@ -479,7 +479,7 @@ namespace DALI_Upgrade_Tool
             {
                 if (exitcode3 == 0)
                 {
-                    Thread.Sleep(5000);
+                    await Task.Delay(5000);
                     ProcessStartInfo startInfo2 = new ProcessStartInfo
                     {
                         FileName = sysdir + "diskpart.exe",
@@ -495,7 +495,7 @@ namespace DALI_Upgrade_Tool
                         var proc2 = Process.Start(startInfo2);
                         proc2.PriorityBoostEnabled = true;
                         proc2.PriorityClass = ProcessPriorityClass.High;
-                        proc2.WaitForExit();
+                        await Task.Run(() => proc2.WaitForExit());
                         exitcode2 = proc2.ExitCode;
                         proc2.Close();
 
@@ -503,7 +503,7 @@ namespace DALI_Upgrade_Tool
                         {
                             j++;
                             LoggingSystem.Log.WriteLine($"Error!: Error Processing {Path.GetFileNameWithoutExtension(ScriptFile2)}: {exitcode2}, attempt: {j}/{5}");
-                            Thread.Sleep(j * 500);
+                            await Task.Delay(j * 500);
                         }
                         else
                         {

@@ -6,16 +6,14 @@ namespace DALI_Upgrade_Tool {
     public class CrcCheck {
         public Boolean Validate(FileInfo binFile, FileInfo sumFile){
             try {
-                var s = new byte[0];
-                var bFileSize = ReadFile(binFile, out s);
+                var binFileSize = ReadFile(binFile, out var binData);
 
-                var b = new byte[0];
-                var sumFileSize = ReadFile(sumFile, out b);
+                var sumFileSize = ReadFile(sumFile, out var sumData);
 
-                if (bFileSize != 0 && sumFileSize != 0) {
-                    var arrCrc =   ByteArrayToUintArray(s);
-                    var crcCalculationFile = Crc32(arrCrc, bFileSize / ((uint)4)) ;
-                    var crcValueFile = BitConverter.ToUInt32(b, 0);
+                if (binFileSize != 0 && sumFileSize != 0) {
+                    var arrCrc =   ByteArrayToUintArray(binData);
+                    var crcCalculationFile = Crc32(arrCrc, binFileSize / 4) ;
+                    var crcValueFile = BitConverter.ToUInt32(sumData, 0);
                     return crcCalculationFile == crcValueFile;
                 }
             }
@@ -40,7 +38,7 @@ namespace DALI_Upgrade_Tool {
         private uint  crc32Increment(uint crc, uint data) {
             crc = crc ^ data;
             for (var i = 0; i < 32; i++)
-                if ((crc & (uint)0x80000000) != 0u)
+                if ((crc & 0x80000000) != 0u)
                     crc = (crc << 1)  ^ 0x04C11DB7;
                 else
                     crc = crc << 1;

@@ -34,7 +34,7 @@ namespace DALI_Upgrade_Tool
         private string ActiveBinFilePath { get; set; }
         private string ActiveSumFilePath { get; set; }
         private string[] BinFiles { get; set; }
-        private string[] Sumfiles { get; set; }
+        private string[] SumFiles { get; set; }
 
         public ObservableCollection<string> AllDrivesString
         {
@@ -129,10 +129,10 @@ namespace DALI_Upgrade_Tool
                 //If bin and sum files were returned, then set the controls
                 string[] fileEntries = Directory.GetFiles(targetDirectory);
                 BinFiles = Array.FindAll(fileEntries, x => x.ToLower().Contains(".bin"));
-                Sumfiles = Array.FindAll(fileEntries, x => x.ToLower().Contains(".sum"));
-                if (BinFiles?.Length > 0 && Sumfiles?.Length > 0)
+                SumFiles = Array.FindAll(fileEntries, x => x.ToLower().Contains(".sum"));
+                if (BinFiles?.Length > 0 && SumFiles?.Length > 0)
                 {
-                    _moreFirmwareFiles = BinFiles.Length > 1 || Sumfiles.Length > 1;
+                    _moreFirmwareFiles = BinFiles.Length > 1 || SumFiles.Length > 1;
                     if (lbFirmwareFile != null) //In case it hasn't been inited yet
                         lbFirmwareFile.Visibility = _moreFirmwareFiles ? Visibility.Collapsed : Visibility.Visible;
                     if (cbFirmwareList != null) //In case it hasn't been inited yet
@@ -141,7 +141,7 @@ namespace DALI_Upgrade_Tool
                     {
                         foreach (string fileName in BinFiles)
                         {
-                            var matchingSumFiles = Sumfiles.Count(x => Path.GetFileNameWithoutExtension(x) == Path.GetFileNameWithoutExtension(fileName));
+                            var matchingSumFiles = SumFiles.Count(x => Path.GetFileNameWithoutExtension(x) == Path.GetFileNameWithoutExtension(fileName));
                             if (matchingSumFiles > 0)
                             {
                                 //add the file to the list
@@ -156,7 +156,7 @@ namespace DALI_Upgrade_Tool
                     else
                     {
                         var binFile = BinFiles[0];
-                        var sumFile = Sumfiles[0];
+                        var sumFile = SumFiles[0];
                         if (ActiveBinFilePath == binFile) return;
                         if (!Equals(Path.GetFileNameWithoutExtension(binFile), Path.GetFileNameWithoutExtension(sumFile))) return;
                         if (lbFirmwareFile == null) return;
@@ -273,7 +273,7 @@ namespace DALI_Upgrade_Tool
                     return;
                 if (drive == null || !drive.IsReady || drive.DriveType != DriveType.Removable)
                     return;
-                if (await ValidateCrcBeforeRunningDiskPart())
+                if (await CrcCheckFailsBeforeRunningDiskPart())
                     return;
                 var result = await DialogManager.ShowMessageAsync(this, "Format Removable USB Device (" + drive.Name.Remove(2) +")", "WARNING: Formatting will erase ALL data on this device.\nTo format the device, click OK. To quit, click CANCEL.", MessageDialogStyle.AffirmativeAndNegative, new MetroDialogSettings()
                 {
@@ -373,7 +373,7 @@ namespace DALI_Upgrade_Tool
             }
         }
 
-        private async Task<bool> ValidateCrcBeforeRunningDiskPart()
+        private async Task<bool> CrcCheckFailsBeforeRunningDiskPart()
         {
             if (File.Exists(ActiveBinFilePath) && File.Exists(ActiveSumFilePath))
             {
@@ -404,7 +404,7 @@ namespace DALI_Upgrade_Tool
             int exitcode2 = -1;
             int i = 0;
             int j = 0;
-            int exitcode3 = 0;
+            int exitCode = 0;
             if (File.Exists(ScriptFile1)) File.Delete(ScriptFile1);
             if (File.Exists(ScriptFile2)) File.Delete(ScriptFile2);
             StreamWriter sw = File.CreateText(ScriptFile1);
@@ -432,15 +432,15 @@ namespace DALI_Upgrade_Tool
             }
             sw.Close();
 
-            StreamWriter sr = File.CreateText(ScriptFile2);
-            sr.AutoFlush = true;
+            StreamWriter sw2 = File.CreateText(ScriptFile2);
+            sw2.AutoFlush = true;
             if (!restore)
             {
-                sr.WriteLine("select volume " + d.Name.Remove(2));
-                sr.WriteLine("set id 06");
-                sr.WriteLine("exit");
+                sw2.WriteLine("select volume " + d.Name.Remove(2));
+                sw2.WriteLine("set id 06");
+                sw2.WriteLine("exit");
             }
-            sr.Close();
+            sw2.Close();
 
             string sysdir = Environment.GetEnvironmentVariable("windir") + @"\system32\";
 
@@ -474,10 +474,10 @@ namespace DALI_Upgrade_Tool
                     LoggingSystem.Log.WriteLine($"Operation Successfully Completed: {Path.GetFileNameWithoutExtension(ScriptFile1)}");
                 }
             }
-            exitcode3 = exitcode1;
+            exitCode = exitcode1;
             if (!restore)
             {
-                if (exitcode3 == 0)
+                if (exitCode == 0)
                 {
                     await Task.Delay(5000);
                     ProcessStartInfo startInfo2 = new ProcessStartInfo
@@ -510,10 +510,10 @@ namespace DALI_Upgrade_Tool
                             LoggingSystem.Log.WriteLine($"Operation Successfully Completed: {Path.GetFileNameWithoutExtension(ScriptFile2)}");
                         }
                     }
-                    exitcode3 = exitcode2;
+                    exitCode = exitcode2;
                 }
             }
-            return exitcode3;
+            return exitCode;
         }
 
         #region Handlers
@@ -543,7 +543,7 @@ namespace DALI_Upgrade_Tool
                     ActiveBinFilePath = "";
                     ActiveSumFilePath = "";
                     ActiveBinFilePath = BinFiles.First(x => Path.GetFileNameWithoutExtension(x) == combo.SelectedValue.ToString());
-                    ActiveSumFilePath = Sumfiles.First(x => Path.GetFileNameWithoutExtension(x) == combo.SelectedValue.ToString());
+                    ActiveSumFilePath = SumFiles.First(x => Path.GetFileNameWithoutExtension(x) == combo.SelectedValue.ToString());
                     LoggingSystem.Log.WriteLine("Selected Files: \n\tbin: " + ActiveBinFilePath + "\n\tsum: " + ActiveSumFilePath);
                 }
             }

@@ -164,8 +164,6 @@ namespace DALI_Upgrade_Tool
                         lbFirmwareFile.Content = Path.GetFileNameWithoutExtension(binFile);
                         lbFirmwareFile.ToolTip = binFile;
 
-                        ActiveBinFilePath = "";
-                        ActiveSumFilePath = "";
                         ActiveBinFilePath = binFile;
                         ActiveSumFilePath = sumFile;
 
@@ -240,7 +238,7 @@ namespace DALI_Upgrade_Tool
                 else
                 {
                     await DialogManager.ShowMessageAsync(this, "Error!", ErrorMessageUsbDeviceAccess);
-                    LoggingSystem.Log.WriteLine("Error!: An error occured accessing the USB device.\nPlease unplug and replug the USB device, and try again.\nIf the problem persists, please try with another USB device.");
+                    LoggingSystem.Log.WriteLine("Error!: " + ErrorMessageUsbDeviceAccess);
                     cbDrives.SelectedIndex = -1;
                 }
                 btRestorePartition.Content = "Clean USB device";
@@ -286,7 +284,7 @@ namespace DALI_Upgrade_Tool
                 if (err != 0)
                 {
                     await DialogManager.ShowMessageAsync(this, "Error!", ErrorMessageUsbDeviceAccess);
-                    LoggingSystem.Log.WriteLine("Error!: An error occured accessing the USB device.\nPlease unplug and replug the USB device, and try again.\nIf the problem persists, please try with another USB device.");
+                    LoggingSystem.Log.WriteLine("Error!: " + ErrorMessageUsbDeviceAccess);
                     cbDrives.SelectedIndex = -1;
                 }
 
@@ -447,7 +445,7 @@ namespace DALI_Upgrade_Tool
             ProcessStartInfo startInfo1 = new ProcessStartInfo
             {
                 FileName = sysdir + "diskpart.exe",
-                Arguments = $"/s \"" + Environment.CurrentDirectory + "\\" + ScriptFile1 + "\"",
+                Arguments = "/s \"" + Environment.CurrentDirectory + "\\" + ScriptFile1 + "\"",
                 UseShellExecute = true,
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden,
@@ -466,7 +464,7 @@ namespace DALI_Upgrade_Tool
                 if (exitcode1 != 0)
                 {
                     i++;
-                    LoggingSystem.Log.WriteLine($"Error!: Error Processing {Path.GetFileNameWithoutExtension(ScriptFile1)}: {exitcode1}, attempt: {i}/{5}");
+                    LoggingSystem.Log.WriteLine($"Error!: Error Processing {Path.GetFileNameWithoutExtension(ScriptFile1)}: {exitcode1}, attempt: {i}/5");
                     await Task.Delay(i * 500);
                 }
                 else
@@ -483,7 +481,7 @@ namespace DALI_Upgrade_Tool
                     ProcessStartInfo startInfo2 = new ProcessStartInfo
                     {
                         FileName = sysdir + "diskpart.exe",
-                        Arguments = $"/s \"" + Environment.CurrentDirectory + "\\" + ScriptFile2 + "\"",
+                        Arguments = "/s \"" + Environment.CurrentDirectory + "\\" + ScriptFile2 + "\"",
                         UseShellExecute = true,
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden,
@@ -502,7 +500,7 @@ namespace DALI_Upgrade_Tool
                         if (exitcode2 != 0)
                         {
                             j++;
-                            LoggingSystem.Log.WriteLine($"Error!: Error Processing {Path.GetFileNameWithoutExtension(ScriptFile2)}: {exitcode2}, attempt: {j}/{5}");
+                            LoggingSystem.Log.WriteLine($"Error!: Error Processing {Path.GetFileNameWithoutExtension(ScriptFile2)}: {exitcode2}, attempt: {j}/5");
                             await Task.Delay(j * 500);
                         }
                         else
@@ -657,7 +655,6 @@ namespace DALI_Upgrade_Tool
                     btFormat.Content = "Create DALI USB device";
                     ControlsEnabled(DriveSelected);
                 }
-                return;
             });
         }
 
